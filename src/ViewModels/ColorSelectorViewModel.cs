@@ -3,6 +3,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 
 using wellevia.Common;
+using wellevia.Enums;
 using wellevia.Events;
 using wellevia.Interfaces;
 using wellevia.Services;
@@ -10,7 +11,7 @@ using wellevia.Services;
 namespace wellevia.ViewModels;
 
 /// <summary>
-/// Modal dialog for editing the accent colour; nothing is saved until OK is pressed.
+/// Modal dialog for editing the accent colour or the general colour; nothing is saved until OK is pressed.
 /// </summary>
 internal class ColorSelectorViewModel : ObservableObject
 {
@@ -19,13 +20,15 @@ internal class ColorSelectorViewModel : ObservableObject
     private RelayCommand _okCommand;
     private RelayCommand _cancelCommand;
     private SolidColorBrush _currentColor;
+    private readonly UiColor _uiColor;
 
-    internal ColorSelectorViewModel(IEventAggregator eventAggregator, IDataService dataService)
+    internal ColorSelectorViewModel(IEventAggregator eventAggregator, IDataService dataService, UiColor uiColor = UiColor.AccentColor)
     {
         _eventAggregator = eventAggregator;
         _dataService = dataService;
+        _uiColor = uiColor;
 
-        var currentColor = _dataService.Data.Settings.AccentColor;
+        var currentColor = _uiColor == UiColor.Color ? _dataService.Data.Settings.Color : _dataService.Data.Settings.AccentColor;
 
         Header = TranslationService.GetValue(nameof(Localization.strings.AccentColor)).Replace("_", "");
         // The stored setting must be a string BrushConverter can parse to a solid colour,
@@ -104,8 +107,15 @@ internal class ColorSelectorViewModel : ObservableObject
     private void ExecuteOkCommand()
     {
         // The saved value is the hex string, so the constructor can parse it again next time.
-        _dataService.Data.Settings.AccentColor = CurrentColorHex;
-        _eventAggregator.Publish(new AccentColorChanged(CurrentColorHex));
+        if (_uiColor == UiColor.Color)
+        {
+            _dataService.Data.Settings.Color = CurrentColorHex;
+        }
+        else
+        {
+            _dataService.Data.Settings.AccentColor = CurrentColorHex;
+        }
+        _eventAggregator.Publish(new AccentColorChanged(_dataService.Data.Settings.AccentColor));
         _eventAggregator.Publish(new UpdateNotifyIconEvent());
         _eventAggregator.Publish(new ModalCloseEvent(this, false));
     }

@@ -5,7 +5,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using wellevia.Events;
-using wellevia.Helpers;
 using wellevia.Interfaces;
 
 namespace wellevia.Views;

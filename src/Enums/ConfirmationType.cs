@@ -1,0 +1,7 @@
+namespace wellevia.Enums
+{
+    public enum ConfirmationType
+    {
+        DeleteShortcut
+    }
+}

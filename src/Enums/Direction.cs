@@ -1,0 +1,10 @@
+namespace wellevia.Enums
+{
+    public enum Direction
+    {
+        Up,
+        Down,
+        Left,
+        Right
+    }
+}

@@ -1,0 +1,11 @@
+namespace wellevia.Enums
+{
+    public enum SelectionType
+    {
+        ExportXml,
+        ExportHtml,
+        ImportXml,
+        ImportCfg,
+        ImportHtml
+    }
+}

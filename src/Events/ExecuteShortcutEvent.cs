@@ -1,0 +1,14 @@
+using wellevia.Data;
+
+namespace wellevia.Events
+{
+    class ExecuteShortcutEvent
+    {
+        internal ExecuteShortcutEvent(Shortcut shortcut)
+        {
+            Shortcut = shortcut;
+        }
+
+        internal Shortcut Shortcut { get; }
+    }
+}

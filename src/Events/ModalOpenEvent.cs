@@ -1,0 +1,12 @@
+namespace wellevia.Events
+{
+    class ModalOpenEvent
+    {
+        internal ModalOpenEvent(object viewModel)
+        {
+            ViewModel = viewModel;
+        }
+
+        internal object ViewModel { get; }
+    }
+}

@@ -1,0 +1,12 @@
+namespace wellevia.Events
+{
+    class OpenContextMenuEvent
+    {
+        internal OpenContextMenuEvent(bool isRightClick)
+        {
+            IsRightClick = isRightClick;
+        }
+
+        internal bool IsRightClick { get; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace wellevia.Events
+{
+    class OpenSearchEvent
+    {
+    }
+}

@@ -1,0 +1,12 @@
+namespace wellevia.Events
+{
+    class SetBusyStateEvent
+    {
+        internal SetBusyStateEvent(bool isBusy)
+        {
+            IsBusy = isBusy;
+        }
+
+        internal bool IsBusy { get; }
+    }
+}

@@ -1,0 +1,14 @@
+using wellevia.Enums;
+
+namespace wellevia.Events
+{
+    class TabChangedEvent
+    {
+        internal TabChangedEvent(TabType tabType)
+        {
+            TabType = tabType;
+        }
+
+        internal TabType TabType { get; }
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+using System.Collections.Generic;
+
+namespace wellevia.Interfaces
+{
+    public interface IHotKeysService
+    {
+        event EventHandler<string> HotKeyPressed;
+        Dictionary<string, int> Keys { get; }
+        void Register(string hotKeyString);
+        void Unregister(string hotKeyString);
+        void UnregisterAll();
+    }
+}

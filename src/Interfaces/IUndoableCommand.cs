@@ -1,0 +1,8 @@
+namespace wellevia.Interfaces
+{
+    public interface IUndoableCommand
+    {
+        void Execute();
+        void Undo();
+    }
+}

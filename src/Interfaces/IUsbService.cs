@@ -1,0 +1,8 @@
+using System;
+
+namespace wellevia.Interfaces
+{
+    public interface IUsbService : IDisposable
+    {
+    }
+}
