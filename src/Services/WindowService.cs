@@ -95,6 +95,8 @@ namespace wellevia.Services
       if (_desktopView == null)
       {
         var vm = new DesktopViewModel(_eventAggregator, _dataService, _hotKeysService, _utilsService);
+        // The window's Left and Top are bound two-way to this stored position.
+        _dataService.Data.Settings.Desktop ??= new();
 
         _desktopView = new DesktopView(_eventAggregator, _dataService)
         {
