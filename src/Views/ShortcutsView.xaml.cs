@@ -294,27 +294,27 @@ public partial class ShortcutsView
             {
                 case Key.Up:
                 {
-                    _vm.DataService.MoveShortcutsToDirection(_vm.SelectedNodes, Direction.Up);
+                    _vm.ActionCommand.Execute(nameof(Direction.Up));
                     tvi?.BringIntoView();
                     e.Handled = true;
                     break;
                 }
                 case Key.Down:
                 {
-                    _vm.DataService.MoveShortcutsToDirection(_vm.SelectedNodes, Direction.Down);
+                    _vm.ActionCommand.Execute(nameof(Direction.Down));
                     tvi?.BringIntoView();
                     e.Handled = true;
                     break;
                 }
                 case Key.Left:
                 {
-                    _vm.DataService.MoveShortcutsToDirection(_vm.SelectedNodes, Direction.Left);
+                    _vm.ActionCommand.Execute(nameof(Direction.Left));
                     e.Handled = true;
                     break;
                 }
                 case Key.Right:
                 {
-                    _vm.DataService.MoveShortcutsToDirection(_vm.SelectedNodes, Direction.Right);
+                    _vm.ActionCommand.Execute(nameof(Direction.Right));
                     e.Handled = true;
                     break;
                 }
@@ -438,13 +438,13 @@ public partial class ShortcutsView
 
     private void MoveUp_Click(object sender, RoutedEventArgs e)
     {
-        _vm!.DataService.MoveShortcutsToDirection(_vm.SelectedNodes, Direction.Up);
+        _vm!.ActionCommand.Execute(nameof(Direction.Up));
         _selectedTreeViewItem?.BringIntoView();
     }
 
     private void MoveDown_Click(object sender, RoutedEventArgs e)
     {
-        _vm!.DataService.MoveShortcutsToDirection(_vm.SelectedNodes, Direction.Down);
+        _vm!.ActionCommand.Execute(nameof(Direction.Down));
         _selectedTreeViewItem?.BringIntoView();
     }
 
