@@ -201,18 +201,5 @@ namespace wellevia.Tests
             return string.Join(",", shortcuts.Select(x => x.Shortcuts.Count > 0 ? $"{x.Name}({Render(x.Shortcuts)})" : x.Name));
         }
 
-        private class FakeLog : ILogger
-        {
-            public int Errors;
-            public event EventHandler<LogFailureEventArgs> LogFailure { add { } remove { } }
-            public LogLevel LogLevel { get; set; }
-            public void Error(Exception exception, [CallerFilePath] string memberClass = "", [CallerMemberName] string memberName = "", [CallerLineNumber] int lineNumber = 0) => Errors++;
-            public void Error(string message, Exception exception, [CallerFilePath] string memberClass = "", [CallerMemberName] string memberName = "", [CallerLineNumber] int lineNumber = 0) => Errors++;
-            public void Error(string message) => Errors++;
-            public void Warn(Exception exception, [CallerFilePath] string memberClass = "", [CallerMemberName] string memberName = "", [CallerLineNumber] int lineNumber = 0) { }
-            public void Warn(string message, Exception exception, [CallerFilePath] string memberClass = "", [CallerMemberName] string memberName = "", [CallerLineNumber] int lineNumber = 0) { }
-            public void Warn(string message) { }
-            public void Info(string message) { }
-        }
     }
 }

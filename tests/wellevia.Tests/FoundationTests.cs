@@ -16,19 +16,6 @@ namespace wellevia.Tests
 {
     public class FoundationTests
     {
-        private class FakeLog : ILogger
-        {
-            public readonly List<string> Warnings = [];
-            public event EventHandler<LogFailureEventArgs> LogFailure { add { } remove { } }
-            public LogLevel LogLevel { get; set; }
-            public void Error(Exception exception, string memberClass = "", string memberName = "", int lineNumber = 0) { }
-            public void Error(string message, Exception exception, string memberClass = "", string memberName = "", int lineNumber = 0) { }
-            public void Error(string message) { }
-            public void Warn(Exception exception, string memberClass = "", string memberName = "", int lineNumber = 0) { }
-            public void Warn(string message, Exception exception, string memberClass = "", string memberName = "", int lineNumber = 0) => Warnings.Add(message);
-            public void Warn(string message) => Warnings.Add(message);
-            public void Info(string message) { }
-        }
 
         [Fact]
         public void EventAggregatorSkipsUnsubscribedHandler()
