@@ -2,12 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using wellevia.Common;
 using wellevia.Data;
 using wellevia.Enums;
 using wellevia.Events;
-using wellevia.Logging;
 using wellevia.Services;
 using Xunit;
 
@@ -200,6 +198,5 @@ namespace wellevia.Tests
         {
             return string.Join(",", shortcuts.Select(x => x.Shortcuts.Count > 0 ? $"{x.Name}({Render(x.Shortcuts)})" : x.Name));
         }
-
     }
 }
