@@ -1,12 +1,10 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net.Http;
 using wellevia.Common;
 using wellevia.Data;
 using wellevia.Enums;
 using wellevia.Events;
-using wellevia.Logging;
 using wellevia.Services;
 using Xunit;
 
@@ -25,7 +23,7 @@ namespace wellevia.Tests
 
         public ShortcutsTabTests()
         {
-            _dataService = new DataService(new Logger(Path.GetTempFileName()), _eventAggregator, new ArgsService([]), new HttpClient());
+            _dataService = new DataService(new FakeLog(), _eventAggregator, new ArgsService([]), new HttpClient());
             _a = Add("A", null);
             Add("A1", _a);
             Add("A2", _a);
