@@ -56,14 +56,14 @@ namespace wellevia.Services
         public string ConfigFilePath { get; }
 
         /// <summary>
-        /// Writes the shortcuts, with their children, as XML (a List of Shortcut, as the drag data
-        /// holds them) or as a bookmarks file.
+        /// Writes the shortcuts (all of them when none is given), with their children, as XML (a List
+        /// of Shortcut, as the drag data holds them) or as a bookmarks file.
         /// </summary>
         public bool ExportData(string fileName, IEnumerable<Shortcut> shortcuts)
         {
             try
             {
-                var list = TopMost(shortcuts);
+                var list = shortcuts.Any() ? TopMost(shortcuts) : Data.Shortcuts.ToList();
                 if (string.Equals(Path.GetExtension(fileName), ".html", StringComparison.OrdinalIgnoreCase))
                 {
                     var html = new StringBuilder("<!DOCTYPE NETSCAPE-Bookmark-file-1>\n<META HTTP-EQUIV=\"Content-Type\" CONTENT=\"text/html; charset=UTF-8\">\n<TITLE>Bookmarks</TITLE>\n<H1>Bookmarks</H1>\n");

@@ -124,6 +124,11 @@ namespace wellevia.Tests
             var paths = other.Data.Shortcuts.SelectMany(x => x.Shortcuts.Prepend(x)).Select(x => x.Path);
             Assert.Equal(_service.Data.Shortcuts.SelectMany(x => x.Shortcuts.Prepend(x)).Select(x => x.Path), paths);
             Assert.Equal(@"C:\x y\item.exe", other.Data.Shortcuts[0].Shortcuts[1].Shortcuts[0].Path);
+
+            Assert.True(_service.ExportData(file, []));
+            var all = new DataService(_log, new EventAggregator(), new ArgsService([]), null);
+            Assert.True(all.ImportData(file, []));
+            Assert.Equal(Render(_service.Data.Shortcuts), Render(all.Data.Shortcuts));
         }
 
         [Fact]
