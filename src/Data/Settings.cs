@@ -57,9 +57,9 @@ namespace wellevia.Data
         public bool HiddenFiles { get => _hiddenFiles; set => Set(ref _hiddenFiles, value, nameof(HiddenFiles)); }
         private bool _hiddenFolders;
         public bool HiddenFolders { get => _hiddenFolders; set => Set(ref _hiddenFolders, value, nameof(HiddenFolders)); }
-        private int _maxFiles;
+        private int _maxFiles = 100;
         public int MaxFiles { get => _maxFiles; set => Set(ref _maxFiles, value, nameof(MaxFiles)); }
-        private int _maxFolders;
+        private int _maxFolders = 100;
         public int MaxFolders { get => _maxFolders; set => Set(ref _maxFolders, value, nameof(MaxFolders)); }
         private bool _showNames;
         public bool ShowNames { get => _showNames; set => Set(ref _showNames, value, nameof(ShowNames)); }
