@@ -87,6 +87,8 @@ namespace wellevia.Data
         public string Sections { get => _sections; set => Set(ref _sections, value, nameof(Sections)); }
         private string _toolbarButtons = "11111111111";
         public string ToolbarButtons { get => _toolbarButtons; set => Set(ref _toolbarButtons, value, nameof(ToolbarButtons)); }
+        private string _updateUrl = "https://vendor.example/updates";
+        public string UpdateUrl { get => _updateUrl; set => Set(ref _updateUrl, value, nameof(UpdateUrl)); }
         private Position _position;
         public Position Position { get => _position; set => Set(ref _position, value, nameof(Position)); }
         private Position _search;

@@ -229,7 +229,7 @@ namespace wellevia.Services
                 }
 
                 FormUrlEncodedContent content = new(values);
-                using HttpResponseMessage response = await _utilsService.HttpClient.PostAsync("https://vendor.example/updates", content);
+                using HttpResponseMessage response = await _utilsService.HttpClient.PostAsync(_dataService.Data.Settings.UpdateUrl, content);
 
                 if (response.IsSuccessStatusCode)
                 {

@@ -25,12 +25,15 @@ namespace wellevia.Tests
 
         private readonly EventAggregator _eventAggregator = new();
         private readonly Utils _utils = new();
+        private readonly DataService _data;
         private string _postAnswer = ProductXml;
         private HttpStatusCode _getStatus = HttpStatusCode.OK;
 
         public UpdatesTests()
         {
             _utils.HttpClient = new HttpClient(new Server(this));
+            _data = new DataService(new FakeLog(), _eventAggregator, new ArgsService([]), null);
+            _data.Data.Settings.UpdateUrl = "http://localhost:8080/updates";
             _eventAggregator.Subscribe<ModalOpenEvent>(e => Modal = e.ViewModel as MessageViewModel);
         }
 
@@ -108,7 +111,7 @@ namespace wellevia.Tests
         private UpdateService NewUpdateService()
         {
             var log = new Logger(Path.Combine(_utils.CurrentFolder, "brun.log"));
-            return new UpdateService(log, _eventAggregator, null, _utils, new RsaService(log));
+            return new UpdateService(log, _eventAggregator, _data, _utils, new RsaService(log));
         }
 
         private UpdatesViewModel NewViewModel() => new(new Logger(Path.Combine(_utils.CurrentFolder, "brun.log")), _eventAggregator, null, _utils, NewUpdateService());
@@ -126,13 +129,14 @@ namespace wellevia.Tests
         }
 
         /// <summary>
-        /// Answers as the update server: the product document to the POST, a file body to each GET.
+        /// Answers as the update server: the product document to a POST at the set address, a file
+        /// body to each GET.
         /// </summary>
         private class Server(UpdatesTests test) : HttpMessageHandler
         {
             protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
                 Task.FromResult(request.Method == HttpMethod.Post
-                    ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(test._postAnswer) }
+                    ? new HttpResponseMessage(request.RequestUri.ToString() == test._data.Data.Settings.UpdateUrl ? HttpStatusCode.OK : HttpStatusCode.NotFound) { Content = new StringContent(test._postAnswer) }
                     : new HttpResponseMessage(test._getStatus) { Content = new StringContent("; de-DE 1.5.0.0") });
         }
 
