@@ -88,11 +88,9 @@ namespace UpdateServer
                 new XElement("Version", GetVersion(file)),
                 new XElement("Desc", Path.GetFileNameWithoutExtension(file)))).ToList();
 
-            Version version = items
-                .Select(x => Version.TryParse((string)x.Element("Version"), out Version v) ? (v, exe: Path.GetExtension((string)x.Element("Name")) == ".exe") : (null, false))
-                .Where(x => x.v != null)
-                .OrderByDescending(x => x.exe).ThenByDescending(x => x.v)
-                .Select(x => x.v).FirstOrDefault();
+            static Version Parse(XElement item) => Version.TryParse((string)item.Element("Version"), out Version v) ? v : null;
+            Version version = items.Where(x => Path.GetExtension((string)x.Element("Name")) == ".exe").Select(Parse).Max()
+                ?? items.Select(Parse).Max();
 
             return new XElement("Product",
                 new XElement("Version", version?.ToString() ?? NoVersion),
