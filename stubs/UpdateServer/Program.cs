@@ -104,7 +104,8 @@ namespace UpdateServer
         }
 
         /// <summary>
-        /// A program's file version; a translation's from its first line, as the client reads its own;
+        /// A program's product version, the one that the client reports as its own and compares with;
+        /// a translation's from its first line, as the client reads its own;
         /// none for a manual, for which the client takes the product's.
         /// </summary>
         private static string GetVersion(string file)
@@ -112,7 +113,7 @@ namespace UpdateServer
             switch (Path.GetExtension(file))
             {
                 case ".exe":
-                    return FileVersionInfo.GetVersionInfo(file).FileVersion ?? string.Empty;
+                    return FileVersionInfo.GetVersionInfo(file).ProductVersion ?? string.Empty;
                 case ".ini":
                     using (var reader = new StreamReader(file))
                     {
