@@ -126,7 +126,8 @@ internal static partial class Textures
         return Render(device, context, size, dc =>
         {
             using var brush = dc.CreateSolidColorBrush(new Color4(1, 1, 1, 1));
-            dc.DrawTextLayout(new Vector2(left, top), layout, brush);
+            // Without EnableColorFont, color glyphs are drawn as plain shapes in the brush color.
+            dc.DrawTextLayout(new Vector2(left, top), layout, brush, DrawTextOptions.EnableColorFont);
         });
     }
 
@@ -144,7 +145,10 @@ internal static partial class Textures
         // An empty collection would make the family lookup in FromText fail with a less useful
         // error.
         if (collection.FontFamilyCount == 0)
+        {
+            collection.Dispose();
             throw new InvalidDataException("No usable font in the font file.");
+        }
         return collection;
     }
 
@@ -169,7 +173,8 @@ internal static partial class Textures
         using (var d2d = D2D1.D2D1CreateFactory<ID2D1Factory1>())
         using (var dxgi = device.QueryInterface<IDXGIDevice>())
         using (var d2dDevice = d2d.CreateDevice(dxgi))
-        using (var dc = d2dDevice.CreateDeviceContext(DeviceContextOptions.None).QueryInterface<ID2D1DeviceContext5>())
+        using (var dc1 = d2dDevice.CreateDeviceContext(DeviceContextOptions.None))
+        using (var dc = dc1.QueryInterface<ID2D1DeviceContext5>())
         {
             using var surface = target.QueryInterface<IDXGISurface>();
             // Premultiplied, to match the texture format.
