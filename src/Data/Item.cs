@@ -4,8 +4,8 @@ using System.Xml.Serialization;
 namespace wellevia.Data
 {
     /// <summary>
-    /// A file offered by the update server; Name, Size, Version and Desc come from its XML, the
-    /// rest is worked out by UpdateService.
+    /// A file offered by the update server; Name, Size, Version, Desc and Sha256 (the file's SHA-256,
+    /// in hex) come from its XML, the rest is worked out by UpdateService.
     /// </summary>
     public class Item
     {
@@ -13,6 +13,7 @@ namespace wellevia.Data
         public string Size { get; set; }
         public string Version { get; set; }
         public string Desc { get; set; }
+        public string Sha256 { get; set; }
         [XmlIgnore] public int SizeInt { get; set; }
         [XmlIgnore] public Uri Source { get; set; }
         [XmlIgnore] public string Destination { get; set; }

@@ -7,7 +7,7 @@ namespace wellevia.Interfaces
     {
         event EventHandler<string> HotKeyPressed;
         Dictionary<string, int> Keys { get; }
-        void Register(string hotKeyString);
+        bool Register(string hotKeyString);
         void Unregister(string hotKeyString);
         void UnregisterAll();
     }

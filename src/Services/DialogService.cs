@@ -97,9 +97,9 @@ namespace wellevia.Services
             string driveId = fullPath.Substring(0, 2).ToUpperInvariant();
             if (mappedDrives.TryGetValue(driveId, out string shareName))
             {
-                // Replace swaps every occurrence, not only the leading one. With "Z:" mapped to
-                // "\\srv\share", "Z:\a.txt" becomes "\\srv\share\a.txt".
-                return fullPath.Replace(driveId, shareName);
+                // Only the leading drive id is swapped, in either case. With "Z:" mapped to
+                // "\\srv\share", "z:\a.txt" becomes "\\srv\share\a.txt".
+                return shareName + fullPath.Substring(2);
             }
 
             return fullPath;

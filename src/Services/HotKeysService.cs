@@ -26,14 +26,14 @@ namespace wellevia.Services
 
 
         /// <summary>
-        /// Registers a hotkey, with the given hotkeystring
+        /// Registers a hotkey, with the given hotkeystring; false when it could not be registered
         /// </summary>
-        public void Register(string hotKeyString)
+        public bool Register(string hotKeyString)
         {
-            if (string.IsNullOrWhiteSpace(hotKeyString)) { return; }
+            if (string.IsNullOrWhiteSpace(hotKeyString)) { return false; }
 
             HotKey hotKey = GetHotKeyFromString(hotKeyString);
-            if (hotKey is null) { return; }
+            if (hotKey is null) { return false; }
 
             int virtualKeyCode = KeyInterop.VirtualKeyFromKey(hotKey.Key);
             // The id packs the modifiers above the low 16 bits. For example, Ctrl+A: if Ctrl is 2
@@ -42,16 +42,16 @@ namespace wellevia.Services
             hotKey.Id = virtualKeyCode + ((int)hotKey.KeyModifier * 0x10000);
 
             // A zero window handle sends WM_HOTKEY to this thread's message queue, so the handler
-            // below sees it through ComponentDispatcher. Register must run on that UI thread. The
-            // result is not checked, so a key already taken elsewhere is still added to the list.
-            RegisterHotKey(IntPtr.Zero, hotKey.Id, (uint)hotKey.KeyModifier, (uint)virtualKeyCode);
+            // below sees it through ComponentDispatcher. Register must run on that UI thread. A key
+            // already taken, elsewhere or here, is not added to the list.
+            if (!RegisterHotKey(IntPtr.Zero, hotKey.Id, (uint)hotKey.KeyModifier, (uint)virtualKeyCode)) { return false; }
 
-            // The handler is subscribed again on every registration, and no method here removes
-            // it. After several calls it runs more than once per message, but it marks the message
-            // handled on the first run and returns early after that.
+            // Removed first, so the handler is subscribed once however many keys are registered.
+            ComponentDispatcher.ThreadFilterMessage -= OnHotKeyPressed;
             ComponentDispatcher.ThreadFilterMessage += OnHotKeyPressed;
 
             _registeredHotKeys.Add(hotKey);
+            return true;
         }
         /// <summary>
         /// Unregisters a hotkey
@@ -77,6 +77,7 @@ namespace wellevia.Services
                 UnregisterHotKey(IntPtr.Zero, hotKey.Id);
             }
             _registeredHotKeys.Clear();
+            ComponentDispatcher.ThreadFilterMessage -= OnHotKeyPressed;
         }
 
         /// <summary>

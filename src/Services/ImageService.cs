@@ -136,13 +136,12 @@ namespace wellevia.Services
             }
         }
         /// <summary>
-        /// Returns the icon at the given index inside a file, or null. The cache key uses only the
-        /// file name, so "C:\a\shell32.dll" and "D:\b\SHELL32.dll" at the same index share an
-        /// entry.
+        /// Returns the icon at the given index inside a file, or null. The cache key is the whole
+        /// path, so two files of the same name in different folders keep their own icons.
         /// </summary>
         public BitmapSource LoadIconFromFileAndIndex(string path, int index)
         {
-            var key = $"{System.IO.Path.GetFileName(path).ToLowerInvariant()},{index}";
+            var key = $"{path.ToLowerInvariant()},{index}";
             if (_resourceBitmaps.ContainsKey(key))
             {
                 return _resourceBitmaps[key];
@@ -176,6 +175,9 @@ namespace wellevia.Services
                         // race past the ContainsKey check, and the catch below would then log it.
                         _resourceBitmaps.Add(key, result);
                     }
+                    // An icon made from a handle does not own it, so both handles are destroyed here.
+                    DestroyIcon(large);
+                    DestroyIcon(small);
                 }
             }
             catch (Exception e)
@@ -463,12 +465,11 @@ namespace wellevia.Services
                 var volumeName = expandedPath.Split(Path.DirectorySeparatorChar).FirstOrDefault();
                 if (!string.IsNullOrWhiteSpace(volumeName))
                 {
-                    var volume = DriveInfo.GetDrives().Where(x => x.DriveType != DriveType.Network).FirstOrDefault(x => string.Equals(x.VolumeLabel, volumeName, StringComparison.InvariantCultureIgnoreCase))?.Name;
+                    var volume = DriveInfo.GetDrives().Where(x => x.DriveType != DriveType.Network && x.IsReady).FirstOrDefault(x => string.Equals(x.VolumeLabel, volumeName, StringComparison.InvariantCultureIgnoreCase))?.Name;
                     if (volume != null)
                     {
-                        // Replace changes every occurrence of the label text in the path, not just
-                        // the first part.
-                        var potentialPath = expandedPath.Replace(volumeName, volume);
+                        // Only the first part, the label, is replaced by the drive's root.
+                        var potentialPath = volume + expandedPath[volumeName.Length..].TrimStart(Path.DirectorySeparatorChar);
                         if (File.Exists(potentialPath))
                         {
                             expandedPath = potentialPath;

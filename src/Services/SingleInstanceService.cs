@@ -29,9 +29,9 @@ namespace wellevia.Services
         {
             _log = log;
             _argsService = argsService;
-            // The pipe name uses only the instance name, not the folder. Two folders with the same
-            // instance name therefore share one pipe name.
-            _pipeName = $"Wellevia.Run.PipeStream_{_argsService.InstanceName}";
+            // The pipe name, like the semaphore's, hashes the folder and the instance name, so two
+            // folders with the same instance name do not share one pipe.
+            _pipeName = $"Wellevia.Run.PipeStream_{GetSha256Hash(AppDomain.CurrentDomain.BaseDirectory + _argsService.InstanceName)}";
         }
 
         internal bool IsFirstInstance()
@@ -70,26 +70,35 @@ namespace wellevia.Services
                     // Only the current user can connect to this pipe.
                     security.AddAccessRule(new PipeAccessRule(identity.User, PipeAccessRights.FullControl, AccessControlType.Allow));
                 }
-                using (var server = NamedPipeServerStreamAcl.Create(_pipeName, PipeDirection.In, -1, PipeTransmissionMode.Message, PipeOptions.Asynchronous, 0, 0, security))
+                // Each message is handled on a new server instance, one after the other.
+                while (true)
                 {
-                    server.WaitForConnection();
-                    var buffer = new byte[1024];
-                    using (var ms = new MemoryStream())
+                    using (var server = NamedPipeServerStreamAcl.Create(_pipeName, PipeDirection.In, -1, PipeTransmissionMode.Message, PipeOptions.Asynchronous, 0, 0, security))
                     {
-                        do
+                        server.WaitForConnection();
+                        var buffer = new byte[1024];
+                        try
                         {
-                            var readBytes = server.Read(buffer, 0, buffer.Length);
-                            ms.Write(buffer, 0, readBytes);
+                            using (var ms = new MemoryStream())
+                            {
+                                do
+                                {
+                                    var readBytes = server.Read(buffer, 0, buffer.Length);
+                                    ms.Write(buffer, 0, readBytes);
+                                }
+                                while (!server.IsMessageComplete);
+                                var message = Encoding.UTF8.GetString(ms.ToArray());
+                                OnArgumentsReceived(message);
+                                server.Disconnect();
+                            }
                         }
-                        while (!server.IsMessageComplete);
-                        var message = Encoding.UTF8.GetString(ms.ToArray());
-                        OnArgumentsReceived(message);
-                        server.Disconnect();
+                        catch (Exception e)
+                        {
+                            // Only this message is lost; the next start is still listened for.
+                            _log.Error("Could not take the arguments of a second instance.", e);
+                        }
                     }
                 }
-                // Each message is handled on a new server instance, through recursion. Every
-                // message received adds a stack frame.
-                ListenForArguments();
             }
             catch (Exception e)
             {
@@ -107,8 +116,8 @@ namespace wellevia.Services
             {
                 using (var client = new NamedPipeClientStream(".", _pipeName, PipeDirection.Out, PipeOptions.None))
                 {
-                    // Connect with no timeout blocks until the first instance's pipe is available.
-                    client.Connect();
+                    // Waits at most five seconds for the first instance's pipe, so this start cannot hang.
+                    client.Connect(5000);
                     if (client.IsConnected)
                     {
                         var data = Encoding.UTF8.GetBytes(message);

@@ -41,7 +41,7 @@ namespace wellevia.Services
                         {
                             if (!string.IsNullOrWhiteSpace(line) && line[0] != ';')
                             {
-                                var nameValue = line.Split('=');
+                                var nameValue = line.Split('=', 2);
                                 if (nameValue.Length == 2)
                                 {
                                     string name = nameValue[0].Trim();

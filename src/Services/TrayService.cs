@@ -73,7 +73,9 @@ namespace wellevia.Services
         {
             if (_notifyIcon != null)
             {
+                var oldIcon = _notifyIcon.Icon;
                 _notifyIcon.Icon = _imageService.GetTrayIcon(_dataService.Data.Settings.AccentColor);
+                oldIcon?.Dispose();
             }
         }
 

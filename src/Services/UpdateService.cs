@@ -39,28 +39,36 @@ namespace wellevia.Services
 
         public async void CheckNewVersion(int delay)
         {
-            await Task.Run(async () =>
+            try
             {
-                if (delay > 0)
+                await Task.Run(async () =>
                 {
-                    await Task.Delay(delay);
-                }
-
-                UpdateData data = await GetProductUpdateResponse("brun_auto", _rsaService.IsLicensed ? _rsaService.LicenseData?.Email : string.Empty);
-                if (data.IsValidResponse)
-                {
-                    var newProduct = GetProductFromXml(data.Response);
-                    if (newProduct != null)
+                    if (delay > 0)
                     {
-                        NewVersionAvailable = new Version(newProduct.Version).CompareTo(new Version(_utilsService.CurrentVersion)) > 0;
-                        ValidateProduct(newProduct);
+                        await Task.Delay(delay);
                     }
-                }
-                else
-                {
-                    _log.Warn(data.Error);
-                }
-            });
+
+                    UpdateData data = await GetProductUpdateResponse("brun_auto", _rsaService.IsLicensed ? _rsaService.LicenseData?.Email : string.Empty);
+                    if (data.IsValidResponse)
+                    {
+                        var newProduct = GetProductFromXml(data.Response);
+                        if (newProduct != null)
+                        {
+                            NewVersionAvailable = new Version(newProduct.Version).CompareTo(new Version(_utilsService.CurrentVersion)) > 0;
+                            ValidateProduct(newProduct);
+                        }
+                    }
+                    else
+                    {
+                        _log.Warn(data.Error);
+                    }
+                });
+            }
+            catch (Exception ex)
+            {
+                // Nothing awaits an async void method, so an exception left here would end the program.
+                _log.Error("Could not check for a new version.", ex);
+            }
         }
 
         public async Task<IEnumerable<Item>> CheckForUpdates()
@@ -149,6 +157,11 @@ namespace wellevia.Services
                     switch (Path.GetExtension(item.Name))
                     {
                         case ".exe":
+                            // The new executable is installed only when it is the file that the update server listed.
+                            if (!string.Equals(Convert.ToHexString(SHA256.HashData(res)), item.Sha256, StringComparison.OrdinalIgnoreCase))
+                            {
+                                throw new InvalidDataException($"The downloaded {item.Name} does not match its checksum.");
+                            }
                             var bakPath = Path.Combine(_utilsService.CurrentFolder, "brunnew.bak");
                             File.WriteAllBytes(bakPath, res);
                             File.Move(_utilsService.CurrentFile, Path.Combine(_utilsService.CurrentFolder, "brun.bak"));

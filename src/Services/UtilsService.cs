@@ -111,9 +111,9 @@ namespace wellevia.Services
     {
       if (!string.IsNullOrEmpty(_argsService.InstanceName))
       {
-        // For example, with parameter "-settings" and instance "work", the new process gets
-        // "-settings -i=work".
-        parameter += " -i=" + _argsService.InstanceName;
+        // For example, with parameter "-settings" and instance "my work", the new process gets
+        // "-settings "-i=my work"": quoted, so cmd neither splits nor interprets the name.
+        parameter += " \"-i=" + _argsService.InstanceName + "\"";
       }
 
       Process.Start(
@@ -237,7 +237,9 @@ namespace wellevia.Services
 
         var userManual = new JumpTask()
         {
-          ApplicationPath = "https://manuals.example/usermanuals/brun.pdf",
+          ApplicationPath = CurrentFile,
+          Arguments = "-usermanual",
+          WorkingDirectory = CurrentFolder,
           IconResourcePath = icon,
           IconResourceIndex = -102,
           Title = TranslationService.GetValue("UserManual").Replace("_", string.Empty)
@@ -357,16 +359,16 @@ namespace wellevia.Services
             if (extension == ".msc")
             {
               // A .msc file is not an executable. It is elevated by running mmc.exe and passing
-              // only the file name, which mmc finds in its own search path.
+              // its whole path, quoted, then the shortcut's parameters.
               process.StartInfo.FileName = Path.Combine(Environment.SystemDirectory, "mmc.exe");
-              process.StartInfo.Arguments = Path.GetFileName(path);
+              process.StartInfo.Arguments = $"\"{path}\" {process.StartInfo.Arguments}".TrimEnd();
             }
 
             process.StartInfo.Verb = "runas";
           }
 
           //  Force elevated mode?
-          if (Keyboard.IsKeyDown(Key.LeftShift) || (Keyboard.IsKeyDown(Key.RightShift) && shortcut.Type == ShortcutType.Executable))
+          if (Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift))
           {
             if (_runAsExtensions.Contains(extension))
             {

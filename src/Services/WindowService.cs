@@ -400,7 +400,7 @@ namespace wellevia.Services
     /// </summary>
     private static void FlushMemory()
     {
-      var mem = Process.GetCurrentProcess();
+      using var mem = Process.GetCurrentProcess();
       mem.MinWorkingSet = (IntPtr)8192;
     }
 

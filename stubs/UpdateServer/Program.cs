@@ -7,6 +7,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
@@ -86,7 +87,8 @@ namespace UpdateServer
                 new XElement("Name", Path.GetFileName(file)),
                 new XElement("Size", $"{(new FileInfo(file).Length + 1023) / 1024} KB"),
                 new XElement("Version", GetVersion(file)),
-                new XElement("Desc", Path.GetFileNameWithoutExtension(file)))).ToList();
+                new XElement("Desc", Path.GetFileNameWithoutExtension(file)),
+                new XElement("Sha256", Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(file)))))).ToList();
 
             static Version Parse(XElement item) => Version.TryParse((string)item.Element("Version"), out Version v) ? v : null;
             Version version = items.Where(x => Path.GetExtension((string)x.Element("Name")) == ".exe").Select(Parse).Max()

@@ -60,7 +60,7 @@ namespace wellevia.Tests
             public List<string> Registered { get; } = new List<string>();
             public event EventHandler<string> HotKeyPressed;
             public Dictionary<string, int> Keys { get; } = new Dictionary<string, int>();
-            public void Register(string hotKeyString) => Registered.Add(hotKeyString);
+            public bool Register(string hotKeyString) { Registered.Add(hotKeyString); return true; }
             public void Unregister(string hotKeyString) { }
             public void UnregisterAll() { }
             public void Press(string hotKey) => HotKeyPressed?.Invoke(this, hotKey);

@@ -3,6 +3,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
@@ -19,8 +21,9 @@ namespace wellevia.Tests
 {
     public class UpdatesTests : IDisposable
     {
-        private const string ProductXml = "<Product><Version>2.0.0.0</Version><Url>https://vendor.example/</Url><PathExe>exe/</PathExe><PathIni>ini/</PathIni><LSU>1</LSU><LSA>2</LSA><Items>"
-            + "<Item><Name>brun.exe</Name><Size>900 KB</Size></Item>"
+        private const string FileBody = "; de-DE 1.5.0.0";
+        private static readonly string ProductXml = "<Product><Version>2.0.0.0</Version><Url>https://vendor.example/</Url><PathExe>exe/</PathExe><PathIni>ini/</PathIni><LSU>1</LSU><LSA>2</LSA><Items>"
+            + $"<Item><Name>brun.exe</Name><Size>900 KB</Size><Sha256>{Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(FileBody)))}</Sha256></Item>"
             + "<Item><Name>de-DE.ini</Name><Size>20 KB</Size><Version>1.5.0.0</Version><Desc>German</Desc></Item></Items></Product>";
 
         private readonly EventAggregator _eventAggregator = new();
@@ -28,6 +31,7 @@ namespace wellevia.Tests
         private readonly DataService _data;
         private string _postAnswer = ProductXml;
         private HttpStatusCode _getStatus = HttpStatusCode.OK;
+        private string _getBody = FileBody;
 
         public UpdatesTests()
         {
@@ -92,6 +96,33 @@ namespace wellevia.Tests
         }
 
         [Fact]
+        public async Task ExecutableThatDoesNotMatchItsChecksumIsNotInstalled()
+        {
+            var vm = NewViewModel();
+            await Run(vm.CheckForUpdatesCommand);
+            _getBody = "tampered";
+            await Run(vm.DownloadSelectedFilesCommand);
+
+            Assert.Equal("old", File.ReadAllText(_utils.CurrentFile));
+            Assert.Equal("Error", Modal.Header);
+            Assert.Null(_utils.Restarted);
+        }
+
+        [Fact]
+        public async Task VersionThatDoesNotParseIsLoggedAndEndsTheCheck()
+        {
+            _postAnswer = ProductXml.Replace("<Version>2.0.0.0</Version>", "<Version>two</Version>");
+            var log = new FakeLog();
+            new UpdateService(log, _eventAggregator, _data, _utils, new RsaService(log)).CheckNewVersion(0);
+
+            for (var i = 0; i < 100 && log.Errors == 0; i++)
+            {
+                await Task.Delay(50);
+            }
+            Assert.Equal(1, log.Errors);
+        }
+
+        [Fact]
         public async Task AnswerThatIsNoProductGivesNoItemsAndErrorModal()
         {
             _postAnswer = "<html>captive portal</html>";
@@ -137,7 +168,7 @@ namespace wellevia.Tests
             protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
                 Task.FromResult(request.Method == HttpMethod.Post
                     ? new HttpResponseMessage(request.RequestUri.ToString() == test._data.Data.Settings.UpdateUrl ? HttpStatusCode.OK : HttpStatusCode.NotFound) { Content = new StringContent(test._postAnswer) }
-                    : new HttpResponseMessage(test._getStatus) { Content = new StringContent("; de-DE 1.5.0.0") });
+                    : new HttpResponseMessage(test._getStatus) { Content = new StringContent(test._getBody) });
         }
 
         private class Utils : IUtilsService
