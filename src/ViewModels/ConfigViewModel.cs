@@ -303,13 +303,16 @@ internal class ConfigViewModel : ObservableObject, IViewModel
         }
 
         // Modal is cleared 300 ms after IsModalDisplayed goes false so its content stays visible
-        // while the overlay hides.
+        // while the overlay hides, on this (UI) thread, unless another modal has opened since.
         Task.Delay(300).ContinueWith(x =>
         {
             object result = null;
-            Modal = null;
+            if (!IsModalDisplayed)
+            {
+                Modal = null;
+            }
             return result;
-        });
+        }, TaskScheduler.FromCurrentSynchronizationContext());
     }
 
     private void OnUpdateNotifyIconEvent(UpdateNotifyIconEvent e)

@@ -69,9 +69,7 @@ namespace wellevia.ViewModels
                         if (File.Exists(resolvedPath))
                         {
                             _lastFolder = Path.GetDirectoryName(resolvedPath);
-                            // The raw, unexpanded part is passed on, while the existence check
-                            // used the expanded and unquoted form.
-                            LoadFromFile(parts[0]);
+                            LoadFromFile(resolvedPath);
                         }
                     }
                 }

@@ -47,7 +47,7 @@ namespace wellevia.Views
         _tiresSb = new Storyboard();
         _sb.Completed += new EventHandler(StoryBoard_Completed);
         // First run starts from the off-screen left position at normal speed.
-        Animate(_defaultLeft, newWidth, 1, 1);
+        Animate(_defaultLeft, _currentWidth, 1, 1);
       }
       else
       {

@@ -5,6 +5,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Timers;
 using System.Windows;
@@ -257,6 +258,8 @@ public partial class DesktopView : Window
             }
     }
 
+    // One load at a time, so two quick focuses of the same entry can't both pass the not-loaded check.
+    [MethodImpl(MethodImplOptions.Synchronized)]
     private List<Shortcut> LoadDynamicContent(Shortcut shortcut)
     {
         var path = string.IsNullOrWhiteSpace(shortcut.Path) ? shortcut.Path : Environment.ExpandEnvironmentVariables(shortcut.Path);
@@ -387,6 +390,8 @@ public partial class DesktopView : Window
 
     private void Window_DragEnter(object sender, DragEventArgs e)
     {
+        // A drag that comes back within the second keeps the popup open.
+        DropPopupTimer.Stop();
         _previousOpacityValue = _dataService.Data.Settings.Opacity;
         _dataService.Data.Settings.Opacity = 1.0;
         // The drop popup shows the saved shortcuts as drop targets while something is dragged over

@@ -101,9 +101,8 @@ public partial class SettingsView
         }
 
         var hotKey = sb.ToString();
-        // A combination equal to the desktop, config or top-most hotkey is refused; the search
-        // hotkey is not checked.
-        if (_vm.HotKeyDesktop == hotKey || _vm.HotKeyConfig == hotKey || _vm.HotKeyTopMost == hotKey)
+        // A combination equal to the desktop, search, config or top-most hotkey is refused.
+        if (_vm.HotKeyDesktop == hotKey || _vm.HotKeySearch == hotKey || _vm.HotKeyConfig == hotKey || _vm.HotKeyTopMost == hotKey)
         {
             e.Handled = true;
             return;

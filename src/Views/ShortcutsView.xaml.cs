@@ -239,7 +239,7 @@ public partial class ShortcutsView
                 paths.Insert(0, path);
 
                 // text/x-moz-url is UTF-16 "URL\nTitle" ending in a null character.
-                MemoryStream memory = new MemoryStream(Encoding.Unicode.GetBytes(shortcut.Path + "\n" + shortcut.Name + "\0"));
+                MemoryStream memory = new MemoryStream(Encoding.Unicode.GetBytes(uriString + "\n" + shortcut.Name + "\0"));
                 names.Insert(0, memory);
             }
         }           
