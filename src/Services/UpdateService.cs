@@ -164,7 +164,8 @@ namespace wellevia.Services
                             }
                             var bakPath = Path.Combine(_utilsService.CurrentFolder, "brunnew.bak");
                             File.WriteAllBytes(bakPath, res);
-                            File.Move(_utilsService.CurrentFile, Path.Combine(_utilsService.CurrentFolder, "brun.bak"));
+                            // The backup of an earlier update is overwritten.
+                            File.Move(_utilsService.CurrentFile, Path.Combine(_utilsService.CurrentFolder, "brun.bak"), true);
                             File.Move(bakPath, _utilsService.CurrentFile);
                             restartRequired = true;
                             break;

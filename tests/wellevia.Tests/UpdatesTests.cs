@@ -74,6 +74,7 @@ namespace wellevia.Tests
         [Fact]
         public async Task NewExecutableReplacesCurrentFileAndRestartsOnUpdatesTab()
         {
+            File.WriteAllText(Path.Combine(_utils.CurrentFolder, "brun.bak"), "backup of an earlier update");
             var vm = NewViewModel();
             await Run(vm.CheckForUpdatesCommand);
             await Run(vm.DownloadSelectedFilesCommand);
