@@ -22,6 +22,7 @@ namespace wellevia.Services
         internal Action<string> OnArgumentsReceived;
         private readonly ILogger _log;
         private readonly IArgsService _argsService;
+        private readonly string _instanceHash;
         private readonly string _pipeName;
         private static Semaphore _semaphore;
 
@@ -31,16 +32,16 @@ namespace wellevia.Services
             _argsService = argsService;
             // The pipe name, like the semaphore's, hashes the folder and the instance name, so two
             // folders with the same instance name do not share one pipe.
-            _pipeName = $"Wellevia.Run.PipeStream_{GetSha256Hash(AppDomain.CurrentDomain.BaseDirectory + _argsService.InstanceName)}";
+            // Hashing the folder and name gives a fixed-length name with no path separators in it.
+            _instanceHash = GetSha256Hash(AppDomain.CurrentDomain.BaseDirectory + _argsService.InstanceName);
+            _pipeName = $"Wellevia.Run.PipeStream_{_instanceHash}";
         }
 
         internal bool IsFirstInstance()
         {
             try
             {
-                // Hashing the folder and name gives a fixed-length semaphore name with no path
-                // separators in it.
-                var instanceId = $"Wellevia.Run.{GetSha256Hash(AppDomain.CurrentDomain.BaseDirectory + _argsService.InstanceName)}";
+                var instanceId = $"Wellevia.Run.{_instanceHash}";
                 if (Semaphore.TryOpenExisting(instanceId, out _semaphore))
                 {
                     SendArguments();
