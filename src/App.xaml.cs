@@ -53,11 +53,11 @@ namespace wellevia
             _argsService = new ArgsService(e.Args);
 
             //Logger
-            string log_ext = string.IsNullOrEmpty(_argsService.InstanceName) ? "brun.log" : "brun_" + _argsService.InstanceName + ".log";
+            string logFileName = string.IsNullOrEmpty(_argsService.InstanceName) ? "brun.log" : "brun_" + _argsService.InstanceName + ".log";
             // With no instance name the log is "brun.log"; with instance "work" it is
             // "brun_work.log", so each named instance writes its own log in the application
             // folder.
-            _log = new Logger(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, log_ext));
+            _log = new Logger(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, logFileName));
             // This is hooked before the event aggregator exists, so OnLogFailure must tolerate a
             // null aggregator.
             _log.LogFailure += OnLogFailure;

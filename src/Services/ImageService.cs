@@ -206,7 +206,7 @@ namespace wellevia.Services
         /// Returns the shell-associated icon for a file. For most types it is cached per extension,
         /// so every ".txt" file shows the first ".txt" icon loaded.
         /// </summary>
-        private BitmapSource LoadIconFromAssembly(string path)
+        private BitmapSource LoadAssociatedIcon(string path)
         {
             if (!File.Exists(path))
             {
@@ -357,7 +357,7 @@ namespace wellevia.Services
                         break;
                     case ShortcutType.Executable:
                     case ShortcutType.File:
-                        shortcut.Image = LoadIconFromAssembly(shortcut.ExpandedPath);
+                        shortcut.Image = LoadAssociatedIcon(shortcut.ExpandedPath);
                         break;
                     case ShortcutType.Folder:
                     case ShortcutType.NetworkFolder:

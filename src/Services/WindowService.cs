@@ -115,7 +115,7 @@ namespace wellevia.Services
         // there.
         _desktopView.Loaded += (s, ex) =>
         {
-          HideWindowFromAltTabEvent(_desktopView);
+          HideWindowFromAltTab(_desktopView);
         };
 
         _desktopView.Show();
@@ -370,7 +370,7 @@ namespace wellevia.Services
       }
     }
 
-    private static void HideWindowFromAltTabEvent(Window window)
+    private static void HideWindowFromAltTab(Window window)
     {
       if (window == null) { return; }
 
@@ -400,8 +400,8 @@ namespace wellevia.Services
     /// </summary>
     private static void FlushMemory()
     {
-      using var mem = Process.GetCurrentProcess();
-      mem.MinWorkingSet = (IntPtr)8192;
+      using var process = Process.GetCurrentProcess();
+      process.MinWorkingSet = (IntPtr)8192;
     }
 
     #endregion Private Methods
