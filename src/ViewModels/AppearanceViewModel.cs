@@ -59,14 +59,14 @@ namespace wellevia.ViewModels
                     // is the code.
                     foreach (var langFile in Directory.GetFiles(langFolderPath, "??-??.ini"))
                     {
-                        var langCode = GetLanguageName(langFile);
-                        if (string.IsNullOrWhiteSpace(langCode))
+                        var langName = GetLanguageName(langFile);
+                        if (string.IsNullOrWhiteSpace(langName))
                             continue;
                         // When two files give the same LanguageName, the first one found is kept.
-                        if (!_languagesDictionary.ContainsKey(langCode))
+                        if (!_languagesDictionary.ContainsKey(langName))
                         {
-                            _languagesDictionary.Add(langCode, Path.GetFileNameWithoutExtension(langFile));
-                            list.Add(langCode);
+                            _languagesDictionary.Add(langName, Path.GetFileNameWithoutExtension(langFile));
+                            list.Add(langName);
                         }
                     }
                 }

@@ -244,34 +244,34 @@ internal class ConfigViewModel : ObservableObject, IViewModel
             default:
                 if (e.ViewModel is SelectionViewModel selectionVM)
                 {
-                    var exportFilter = string.Empty;
+                    var fileFilter = string.Empty;
                     var exportShortcut = false;
                     var importShortcut = false;
 
                     switch (selectionVM.UserSelectedAction)
                     {
                         case SelectionType.ExportXml:
-                            exportFilter = "XML|*.xml";
+                            fileFilter = "XML|*.xml";
                             exportShortcut = true;
                             break;
 
                         case SelectionType.ExportHtml:
-                            exportFilter = "HTML|*.html";
+                            fileFilter = "HTML|*.html";
                             exportShortcut = true;
                             break;
 
                         case SelectionType.ImportXml:
-                            exportFilter = "XML|*.xml";
+                            fileFilter = "XML|*.xml";
                             importShortcut = true;
                             break;
 
                         case SelectionType.ImportCfg:
-                            exportFilter = "CFG|*.cfg";
+                            fileFilter = "CFG|*.cfg";
                             importShortcut = true;
                             break;
 
                         case SelectionType.ImportHtml:
-                            exportFilter = "HTML|*.html";
+                            fileFilter = "HTML|*.html";
                             importShortcut = true;
                             break;
                     }
@@ -281,7 +281,7 @@ internal class ConfigViewModel : ObservableObject, IViewModel
                         // The suggested file name is the first selected shortcut's name, or the
                         // localised "Shortcuts", followed by the Windows user name.
                         var fileName = selectionVM.SelectedShortcuts.Any() ? $"{selectionVM.SelectedShortcuts.FirstOrDefault().Name} - {Environment.UserName}" : $"{TranslationService.GetValue(nameof(Localization.strings.Shortcuts))} - {Environment.UserName}";
-                        var userFileName = _dialogService.SaveFileLocation(exportFilter, TranslationService.GetValue(nameof(Localization.strings.ExportTitle)), fileName);
+                        var userFileName = _dialogService.SaveFileLocation(fileFilter, TranslationService.GetValue(nameof(Localization.strings.ExportTitle)), fileName);
 
                         if (userFileName != null)
                         {
@@ -290,7 +290,7 @@ internal class ConfigViewModel : ObservableObject, IViewModel
                     }
                     else if (importShortcut)
                     {
-                        var fileName = _dialogService.BrowseForFile(exportFilter, TranslationService.GetValue(nameof(Localization.strings.ImportTitle)), Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments));
+                        var fileName = _dialogService.BrowseForFile(fileFilter, TranslationService.GetValue(nameof(Localization.strings.ImportTitle)), Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments));
 
                         // Icons are reloaded only when the import reports success.
                         if (fileName != null && _dataService.ImportData(fileName, selectionVM.SelectedShortcuts))

@@ -90,13 +90,13 @@ namespace wellevia.ViewModels
                     string[] files = Directory.EnumerateFiles(langFolderPath, "*-*.ini").ToArray();
                     foreach (string file in files)
                     {
-                        string fileName = GetLanguageName(file);
+                        string langName = GetLanguageName(file);
                         // Files with no name, or a name already seen, are skipped, so "English"
                         // can never be replaced.
-                        if (!string.IsNullOrWhiteSpace(fileName) && !_languagesDictionary.ContainsKey(fileName))
+                        if (!string.IsNullOrWhiteSpace(langName) && !_languagesDictionary.ContainsKey(langName))
                         {
-                            _languagesDictionary.Add(fileName, Path.GetFileNameWithoutExtension(file));
-                            langList.Add(fileName);
+                            _languagesDictionary.Add(langName, Path.GetFileNameWithoutExtension(file));
+                            langList.Add(langName);
                         }
                     }
                 }
