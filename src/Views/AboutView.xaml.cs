@@ -87,14 +87,14 @@ namespace wellevia.Views
       ScaleTransform tr = new ScaleTransform();
       CarButton.RenderTransform = tr;
 
-      DoubleAnimation myDoubleAnimation = new DoubleAnimation(from, to, new Duration(TimeSpan.FromMilliseconds(500)));
+      DoubleAnimation flipAnimation = new DoubleAnimation(from, to, new Duration(TimeSpan.FromMilliseconds(500)));
 
-      tr.BeginAnimation(ScaleTransform.ScaleXProperty, myDoubleAnimation);
+      tr.BeginAnimation(ScaleTransform.ScaleXProperty, flipAnimation);
     }
 
     private void Animate(double from, double to, double carSpeedRatio, double tiresSpeedRatio)
     {
-      DoubleAnimation da1 = new DoubleAnimation()
+      DoubleAnimation carAnimation = new DoubleAnimation()
       {
         From = from,
         To = to,
@@ -102,15 +102,15 @@ namespace wellevia.Views
         SpeedRatio = carSpeedRatio
       };
 
-      Storyboard.SetTargetProperty(da1, new PropertyPath("(Canvas.Left)"));
+      Storyboard.SetTargetProperty(carAnimation, new PropertyPath("(Canvas.Left)"));
 
       _sb.Children.Clear();
-      _sb.Children.Add(da1);
+      _sb.Children.Add(carAnimation);
 
       // Begun as controllable so the later Pause on CarButton acts on it.
       _sb.Begin(CarButton, true);
 
-      DoubleAnimation da2 = new DoubleAnimation()
+      DoubleAnimation frontTireAnimation = new DoubleAnimation()
       {
         From = 0,
         To = 360,
@@ -119,10 +119,10 @@ namespace wellevia.Views
         RepeatBehavior = RepeatBehavior.Forever
       };
 
-      Storyboard.SetTarget(da2, FrontTire);
-      Storyboard.SetTargetProperty(da2, new PropertyPath("(UIElement.RenderTransform).(RotateTransform.Angle)"));
+      Storyboard.SetTarget(frontTireAnimation, FrontTire);
+      Storyboard.SetTargetProperty(frontTireAnimation, new PropertyPath("(UIElement.RenderTransform).(RotateTransform.Angle)"));
 
-      DoubleAnimation da3 = new DoubleAnimation()
+      DoubleAnimation backTireAnimation = new DoubleAnimation()
       {
         From = 0,
         To = 360,
@@ -131,12 +131,12 @@ namespace wellevia.Views
         RepeatBehavior = RepeatBehavior.Forever
       };
 
-      Storyboard.SetTarget(da3, BackTire);
-      Storyboard.SetTargetProperty(da3, new PropertyPath("(UIElement.RenderTransform).(RotateTransform.Angle)"));
+      Storyboard.SetTarget(backTireAnimation, BackTire);
+      Storyboard.SetTargetProperty(backTireAnimation, new PropertyPath("(UIElement.RenderTransform).(RotateTransform.Angle)"));
 
       _tiresSb.Children.Clear();
-      _tiresSb.Children.Add(da2);
-      _tiresSb.Children.Add(da3);
+      _tiresSb.Children.Add(frontTireAnimation);
+      _tiresSb.Children.Add(backTireAnimation);
 
       _tiresSb.Begin();
     }

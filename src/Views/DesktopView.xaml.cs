@@ -64,7 +64,7 @@ public partial class DesktopView : Window
     {
         // A drop in the top 10 pixels of an entry inserts beside it at its index, and anywhere
         // else drops into the entry itself.
-        var showBelow = e.GetPosition(sender as IInputElement).Y < 10;
+        var top = e.GetPosition(sender as IInputElement).Y < 10;
 
         // Opacity is restored before publishing, since Window_DragEnter raised it to 1.0 for the
         // duration of the drag.
@@ -74,7 +74,7 @@ public partial class DesktopView : Window
         if (sender is TreeViewItem treeViewItem)
             if (treeViewItem.DataContext is Shortcut shortcut)
             {
-                if (showBelow)
+                if (top)
                 {
                     // Top-level entries have no parent, so their index comes from the tree's
                     // items, which are the root shortcut list.
@@ -304,7 +304,7 @@ public partial class DesktopView : Window
                 {
                     var files = Directory.EnumerateFiles(path).OrderBy(x => x).ToList();
                     var max = files.Count <= _dataService.Data.Settings.MaxFiles ? files.Count : _dataService.Data.Settings.MaxFiles;
-                    var extensions = _dataService.Data.Settings.DisplayExtensions;
+                    var displayExtensions = _dataService.Data.Settings.DisplayExtensions;
                     
                     for (var i = 0; i < max; i++)
                     {
@@ -312,12 +312,12 @@ public partial class DesktopView : Window
                         if (!isHidden || _dataService.Data.Settings.HiddenFiles)
                         {
                             var ext = Path.GetExtension(files[i]).ToLower();
-                            var name = _dataService.GetFileName(files[i], extensions);
+                            var name = _dataService.GetFileName(files[i], displayExtensions);
                             string parameters = null;
                             string startIn = null;
                             string icon = null;
 
-                            var p = files[i];
+                            var targetPath = files[i];
                             // A .lnk file is replaced by its target, arguments, working directory
                             // and icon; a link with an empty target stays as the .lnk file itself.
                             if (string.Equals(ext, ".lnk", StringComparison.OrdinalIgnoreCase))
@@ -326,7 +326,7 @@ public partial class DesktopView : Window
                                 var link = (IWshRuntimeLibrary.IWshShortcut)shell.CreateShortcut(files[i]);
                                 if (!string.IsNullOrWhiteSpace(link.TargetPath))
                                 {
-                                    p = link.TargetPath;
+                                    targetPath = link.TargetPath;
                                     parameters = link.Arguments;
                                     startIn = link.WorkingDirectory;
                                     icon = link.IconLocation;
@@ -336,7 +336,7 @@ public partial class DesktopView : Window
                             var temp = new Shortcut
                             {
                                 Name = name,
-                                Path = p,
+                                Path = targetPath,
                                 Parameters = parameters,
                                 StartIn = startIn,
                                 Icon = icon,

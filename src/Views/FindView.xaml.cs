@@ -52,9 +52,9 @@ public partial class FindView : UserControl
         }
     }
 
-    private void ListBoxItemMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+    private void ListBoxItemMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
     {
-        // Bound to mouse-up on a result item: selects it and runs the "Execute" action.
+        // A result item released under the mouse is selected and its "Execute" action run.
         if (ResultsListBox.SelectedItem is Shortcut shortcut)
             if (DataContext is FindViewModel viewModel)
             {

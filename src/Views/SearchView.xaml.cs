@@ -12,7 +12,7 @@ namespace wellevia.Views;
 public partial class SearchView : Window
 {
     /// <summary>
-    /// Commented SearchView: fades out instead of closing at once, and saves its position only if
+    /// The search window fades out instead of closing at once, and saves its position only if
     /// the user moved or zoomed it.
     /// </summary>
     private readonly IEventAggregator _eventAggregator;
@@ -57,9 +57,9 @@ public partial class SearchView : Window
         // The first close is always cancelled; the real close happens when the window's fade
         // completes.
         e.Cancel = true;
-        var animation=new DoubleAnimation(1, 0, TimeSpan.FromSeconds(0.2));
-        var animation2=new DoubleAnimation(1, 0, TimeSpan.FromSeconds(0.2));
-        animation2.Completed += (_, _) =>
+        var listAnimation=new DoubleAnimation(1, 0, TimeSpan.FromSeconds(0.2));
+        var windowAnimation=new DoubleAnimation(1, 0, TimeSpan.FromSeconds(0.2));
+        windowAnimation.Completed += (_, _) =>
         {
             // Position is written only after a drag or zoom, so an untouched window triggers no
             // save.
@@ -75,10 +75,10 @@ public partial class SearchView : Window
             Close();
         };
         
-        // Only animation2's completion closes the window; the list fade runs alongside with the
+        // Only windowAnimation's completion closes the window; the list fade runs alongside with the
         // same 0.2 second duration.
-        BeginAnimation(OpacityProperty, animation2);
-        FindView.BorderListBox.BeginAnimation(OpacityProperty, animation);
+        BeginAnimation(OpacityProperty, windowAnimation);
+        FindView.BorderListBox.BeginAnimation(OpacityProperty, listAnimation);
         
     }
 

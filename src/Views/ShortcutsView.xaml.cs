@@ -212,7 +212,7 @@ public partial class ShortcutsView
         }
 
         List<string> paths = new List<string>();
-        List<MemoryStream> names = new List<MemoryStream>();
+        List<MemoryStream> mozUrls = new List<MemoryStream>();
         foreach (var shortcut in shortcuts)
         {
             // Environment variables are expanded and surrounding quotes removed before the path is
@@ -240,14 +240,14 @@ public partial class ShortcutsView
 
                 // text/x-moz-url is UTF-16 "URL\nTitle" ending in a null character.
                 MemoryStream memory = new MemoryStream(Encoding.Unicode.GetBytes(uriString + "\n" + shortcut.Name + "\0"));
-                names.Insert(0, memory);
+                mozUrls.Insert(0, memory);
             }
         }           
 
         if (paths.Any())
         {
             dataObject.SetData(DataFormats.FileDrop, paths.ToArray());
-            dataObject.SetData("text/x-moz-url", names.ToArray());
+            dataObject.SetData("text/x-moz-url", mozUrls.ToArray());
         }
         return dataObject;
     }
