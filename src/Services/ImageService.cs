@@ -152,8 +152,7 @@ namespace wellevia.Services
             {
                 nint large = 0, small = 0;
                 // Asks for a 32 px icon. The result is used only when the return value is 0.
-                var resultSHDefExtractIcon = SHDefExtractIcon(path, index, 0, ref large, ref small, 32);
-                if (resultSHDefExtractIcon == 0)
+                if (SHDefExtractIcon(path, index, 0, ref large, ref small, 32) == 0)
                 {
                     var icon = Icon.FromHandle(large);
                     if (icon != null)

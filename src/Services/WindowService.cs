@@ -401,7 +401,7 @@ namespace wellevia.Services
     private static void FlushMemory()
     {
       using var process = Process.GetCurrentProcess();
-      process.MinWorkingSet = (IntPtr)8192;
+      process.MinWorkingSet = 8192;
     }
 
     #endregion Private Methods

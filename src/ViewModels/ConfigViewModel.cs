@@ -306,12 +306,10 @@ internal class ConfigViewModel : ObservableObject, IViewModel
         // while the overlay hides, on this (UI) thread, unless another modal has opened since.
         Task.Delay(300).ContinueWith(x =>
         {
-            object result = null;
             if (!IsModalDisplayed)
             {
                 Modal = null;
             }
-            return result;
         }, TaskScheduler.FromCurrentSynchronizationContext());
     }
 

@@ -52,7 +52,7 @@ namespace wellevia.ViewModels
             {
                 // Only the first shortcut's icon decides where browsing starts, even when several
                 // shortcuts are being edited.
-                string path = (shortcuts).FirstOrDefault()?.Icon;
+                string path = shortcuts.FirstOrDefault()?.Icon;
 
                 // An icon stored as "file,index" points into a resource file; a value with no
                 // comma or with the comma first is skipped.
