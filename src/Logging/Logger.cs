@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace wellevia.Logging
@@ -117,14 +118,14 @@ namespace wellevia.Logging
     }
 
     /// <summary>
-    /// TryTake with -1 waits indefinitely. The loop only exits once the queue is marked complete
-    /// and empty.
+    /// TryTake with Timeout.Infinite waits indefinitely. The loop only exits once the queue is
+    /// marked complete and empty.
     /// </summary>
     private void WriteToFile()
     {
       while (!_logQueue.IsCompleted)
       {
-        if (_logQueue.TryTake(out var message, -1))
+        if (_logQueue.TryTake(out var message, Timeout.Infinite))
         {
           try
           {

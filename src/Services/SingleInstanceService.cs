@@ -74,7 +74,7 @@ namespace wellevia.Services
                 // Each message is handled on a new server instance, one after the other.
                 while (true)
                 {
-                    using (var server = NamedPipeServerStreamAcl.Create(_pipeName, PipeDirection.In, -1, PipeTransmissionMode.Message, PipeOptions.Asynchronous, 0, 0, security))
+                    using (var server = NamedPipeServerStreamAcl.Create(_pipeName, PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Message, PipeOptions.Asynchronous, 0, 0, security))
                     {
                         server.WaitForConnection();
                         var buffer = new byte[1024];

@@ -129,7 +129,7 @@ namespace wellevia.ViewModels
         {
             // This goes through the property so that the change notice and ThemeChanged are
             // raised. The fields set below raise no change notice from this view model.
-            ThemeIndex = 1;
+            ThemeIndex = (int)Theme.Dark;
             _dataService.Data.Settings.AccentColor = "#FFFF1848";
             _eventAggregator.Publish(new AccentColorChanged(_dataService.Data.Settings.AccentColor));
             _dataService.Data.Settings.FontSize = 12;
