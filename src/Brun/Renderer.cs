@@ -96,7 +96,7 @@ internal sealed class Renderer : IDisposable
         });
 
         // DXGI does not switch the window to fullscreen on Alt+Enter.
-        factory.MakeWindowAssociation(hwnd, WindowAssociationFlags.NoAltEnter);
+        factory.MakeWindowAssociation(hwnd, WindowAssociationFlags.IgnoreAltEnter);
 
         // The shader's per-frame globals, in its constant buffer slot 0.
         _globals = _device.CreateBuffer(
